@@ -1,0 +1,18 @@
+using UnityEngine;
+
+/// <summary>
+/// Demo screen that describes iTween and opens its documentation site.
+/// </summary>
+public class SampleInfo : MonoBehaviour {
+	private void OnGUI()
+	{
+		GUILayout.Label ("iTween can spin, shake, punch, move, handle audio, fade color and transparency \nand much more with each task needing only one line of code.");
+		GUILayout.BeginHorizontal();
+			GUILayout.Label ("iTween works with C#, JavaScript and Boo. For full documentation and examples visit:");
+			// The button shows the address and opens it in the system browser when clicked.
+			if(GUILayout.Button("http://itween.pixelplacement.com")){
+				Application.OpenURL("http://itween.pixelplacement.com");
+			}
+		GUILayout.EndHorizontal();
+	}
+}
