@@ -113,7 +113,7 @@ namespace ri.logboy.tests {
             List<string> logged = new List<string>();
             Manager second = new Manager(logged.Add);
             using (UdpClient group = joinGroup()) {
-                Assert.NotNull(s_starter);
+                Assert.NotNull(s_starter); // the scene's Manager holds the port
                 Assert.False(second.init());
                 second.UpdateMulticast(Time.time + 10);
                 Thread.Sleep(100);
