@@ -85,7 +85,8 @@ namespace UnityEngine {
     }
 
     /// <summary>
-    /// Stands in for the Android device: an object of the Java bridge whose calls answer with another such object.
+    /// Stands in for the Android device: an object of the Java bridge whose calls answer with
+    /// another such object.
     /// </summary>
     public class AndroidJavaObject {
         public T Call<T>(string methodName, params object[] args) {
