@@ -64,6 +64,7 @@ namespace ri.logboy {
             } catch (Exception fail) {
                 if (m_logger != null)
                     m_logger(String.Format("failed to begin accepting a connection. {0}", fail.ToString()));
+                m_listener.Close();
                 return false;
             }
 
@@ -83,7 +84,9 @@ namespace ri.logboy {
         }
 
         public void addConnection(ConnectionObject conn) {
-            m_connections.Add(conn);
+            lock (m_connections) {
+                m_connections.Add(conn);
+            }
         }
 
         /// <summary>
@@ -103,8 +106,10 @@ namespace ri.logboy {
             // Null or empty messages are dropped without sending anything.
             if (string.IsNullOrEmpty(msg))
                 return;
-            for (int i = 0; i < m_connections.Count; i++) {
-                m_connections[i].send(msg + MSG_END_TOKEN);
+            lock (m_connections) {
+                for (int i = 0; i < m_connections.Count; i++) {
+                    m_connections[i].send(msg + MSG_END_TOKEN);
+                }
             }
         }
 
@@ -157,8 +162,8 @@ namespace ri.logboy {
             ListenerObject state = (ListenerObject)ar.AsyncState;
             Socket listener = state.listener;
 
-            // Runs on a thread-pool thread, so addConnection modifies the list while
-            // BroadcastMessage may iterate it.
+            // Runs on a thread-pool thread; addConnection locks the list that BroadcastMessage
+            // iterates.
             Socket client = listener.EndAccept(ar);
             ConnectionObject conn = new ConnectionObject(client);
             conn.beginRead();
