@@ -123,7 +123,7 @@ namespace ri.logboy {
                 // clock.
                 m_lastBroadcast = Time.time;
                 // Payload is the device id and model joined by "::", e.g. "abc123::Pixel 3".
-                byte[] data = Encoding.ASCII.GetBytes(GetUniqueDeviceID() + "::" + SystemInfo.deviceModel.ToString());
+                byte[] data = Encoding.ASCII.GetBytes(GetUniqueDeviceID() + "::" + SystemInfo.deviceModel);
                 m_client.Send(data, data.Length, m_endPoint);
             }
         }
