@@ -47,6 +47,7 @@ namespace ri.logboy.tests {
 
         // Logs until the Manager has accepted the viewer.
         static TcpClient connect() {
+            Assert.NotNull(s_starter); // the scene's Manager listens
             TcpClient viewer = new TcpClient(Dns.GetHostName(), 7070);
             viewer.ReceiveTimeout = 5000;
             for (int i = 0; i < 50 && !viewer.Client.Poll(100000, SelectMode.SelectRead); i++)
