@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ri.logboy.tests {
     // Drives the scripts as the engine does; one class, so the tests take turns on the one Manager.
-    public class JobTests {
+    public class ScriptTests {
 
         const string END = Manager.MSG_END_TOKEN;
 
