@@ -15,12 +15,11 @@ namespace ri.logboy.tests {
 
         const string END = Manager.MSG_END_TOKEN;
 
-        static readonly ManagerStarter s_starter = start();
+        static readonly ManagerStarter s_starter = new ManagerStarter();
 
-        static ManagerStarter start() {
-            ManagerStarter starter = new ManagerStarter();
-            starter.SendMessage("Start");
-            return starter;
+        // Runs before the first test, whichever it is, so the scene's Manager holds the port.
+        static ScriptTests() {
+            s_starter.SendMessage("Start");
         }
 
         static string drawScreen(string clicked) {
@@ -47,7 +46,6 @@ namespace ri.logboy.tests {
 
         // Logs until the Manager has accepted the viewer.
         static TcpClient connect() {
-            Assert.NotNull(s_starter); // the scene's Manager listens
             TcpClient viewer = new TcpClient(Dns.GetHostName(), 7070);
             viewer.ReceiveTimeout = 5000;
             for (int i = 0; i < 50 && !viewer.Client.Poll(100000, SelectMode.SelectRead); i++)
@@ -114,7 +112,6 @@ namespace ri.logboy.tests {
             List<string> logged = new List<string>();
             Manager second = new Manager(logged.Add);
             using (UdpClient group = joinGroup()) {
-                Assert.NotNull(s_starter); // the scene's Manager holds the port
                 Assert.False(second.init());
                 second.UpdateMulticast(Time.time + 10);
                 Thread.Sleep(100);
